@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Ixveren.Licensing.Net48.Api;
 using Ixveren.Licensing.Net48.Protocol;
-using Ixveren.Licensing.Net48.State;
 using Ixveren.Licensing.Net48.Storage;
 using Ixveren.Licensing.Net48.Tokens;
 using Newtonsoft.Json.Linq;

@@ -486,7 +486,7 @@ public sealed class LicenceAgent : IDisposable
                         EditionId = options.EditionId,
                         Machine = MachineInfoDto(),
                     },
-                    licenceToken: null, cancellationToken)
+                    bearer: null, cancellationToken)
                 .ConfigureAwait(false);
 
             return result.IsSuccess ? Accept(result.Value) : Classify(result.Error);
@@ -521,7 +521,7 @@ public sealed class LicenceAgent : IDisposable
                     EditionId = options.EditionId,
                     Machine = MachineInfoDto(),
                 },
-                licenceToken: null, cancellationToken)
+                bearer: null, cancellationToken)
             .ConfigureAwait(false);
 
         if (result.IsSuccess)
@@ -554,8 +554,8 @@ public sealed class LicenceAgent : IDisposable
             // No app claim is checked here because a login or refresh response is not bound to the
             // product nonce; only heartbeats carry it.
             licence = tokens.Licence(response.LicenceToken, machine.MachineClaim,
-                options.SoftwareId, options.EditionId, expectedSessionId: response.SessionId,
-                expectedApp: null, ServerNow);
+                options.SoftwareId, options.EditionId, sessionId: response.SessionId,
+                nonce: null, ServerNow);
         }
         catch (TokenRejectedException)
         {
@@ -616,8 +616,8 @@ public sealed class LicenceAgent : IDisposable
                 // The refreshed token must carry the same session id and the nonce just sent, so a
                 // response for another session or another nonce is rejected.
                 var refreshed = tokens.Licence(result.Value.LicenceToken, machine.MachineClaim,
-                    options.SoftwareId, options.EditionId, expectedSessionId: current.SessionId,
-                    expectedApp: nonce, ServerNow);
+                    options.SoftwareId, options.EditionId, sessionId: current.SessionId,
+                    nonce: nonce, ServerNow);
 
                 token = refreshed;
                 transport.AddNodes(refreshed.Nodes);

@@ -1,0 +1,8 @@
+namespace System.Runtime.CompilerServices;
+
+/// <summary>
+/// net48 lacks this marker type, which records and <c>init</c> accessors need.
+/// </summary>
+internal static class IsExternalInit
+{
+}
