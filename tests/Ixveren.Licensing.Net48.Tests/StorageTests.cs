@@ -65,7 +65,7 @@ public class StorageTests
     [InlineData("false", "1", "roaming")]
     [InlineData("TRUE", "true", "documents")]
     [InlineData("0", "no", null)]
-    public void LegacyProxyIsTheFirstEnabledOne(string documents, string roaming, string expected)
+    public void LegacyProxyIsTheFirstEnabledOne(string documents, string roaming, string? expected)
     {
         using var rig = new Rig();
         foreach (var (root, use) in new[] { ("documents", documents), ("roaming", roaming) })

@@ -37,7 +37,7 @@ public class TrayStatusTests
     [InlineData(11, null, TrayLevel.Ok, "još 11 dana")]
     [InlineData(1, "en", TrayLevel.Danger, "Valid until 2 Mar 2026 · 1 day left")]
     [InlineData(-2, "en", TrayLevel.Danger, "Valid until 27 Feb 2026 · 0 days left")]
-    public void CountsTheDaysLeft(int days, string language, TrayLevel level, string pill)
+    public void CountsTheDaysLeft(int days, string? language, TrayLevel level, string pill)
     {
         var tray = Tray(HostMode.Online, days: days, language: language);
         Assert.Equal(level, tray.Level);
@@ -55,7 +55,7 @@ public class TrayStatusTests
     [InlineData(null, "Licenca se sada koristi na drugom računalu. Spremanje i zatvaranje za 30 s.", "Pogrešna e-mail adresa ili lozinka.")]
     [InlineData("de", "Licenca se sada koristi na drugom računalu. Spremanje i zatvaranje za 30 s.", "Pogrešna e-mail adresa ili lozinka.")]
     [InlineData("EN", "The licence is now in use on another computer. Saving and closing in 30 s.", "Wrong e-mail address or password.")]
-    public void TextsAreCroatianUnlessEnglish(string language, string ending, string error)
+    public void TextsAreCroatianUnlessEnglish(string? language, string ending, string error)
     {
         Assert.Equal(ending, AgentTexts.Ending("session_superseded", language, 30));
         Assert.Equal(error, AgentTexts.Error(new LicensingError("invalid_credentials", 401), language));
