@@ -24,7 +24,7 @@ public class TrayStatusTests
     [InlineData(HostMode.Starting, AgentStatus.ServerUnreachable, null, false, TrayLevel.Warn, "Bez veze sa serverom", "ana@example.com")]
     [InlineData(HostMode.Online, AgentStatus.SignInRequired, null, false, TrayLevel.Warn, "Nije prijavljeno", "ana@example.com")]
     [InlineData(HostMode.Dongle, AgentStatus.Reconnecting, null, false, TrayLevel.Ok, "Vrijedi do 31.3.2026. · još 30 dana", "USB ključ D1")]
-    public void FirstMatchingStateWins(HostMode mode, AgentStatus status, string ending, bool institutional, TrayLevel level, string pill, string account)
+    public void FirstMatchingStateWins(HostMode mode, AgentStatus status, string? ending, bool institutional, TrayLevel level, string pill, string? account)
     {
         var tray = Tray(mode, status, ending, institutional);
         Assert.Equal((level, pill, account), (tray.Level, tray.Pill, tray.Account));
