@@ -118,8 +118,6 @@ public sealed class TestServer : HttpMessageHandler
                 return RefreshTokens.Remove((string)body["refreshToken"]) ? Session() : Problem(401, "stored_login_invalid");
             case "heartbeat":
                 return Json(new { licenceToken = Licence((string)body["nonce"]), serverTime = Clock.UtcNow });
-            case "password":
-                return Json(new { refreshToken = "refresh-" + ++refreshCount });
             case "offline/issue":
                 return Json(new { offlineLicence = Offline((int)body["days"], "offline-nonce-" + Guid.NewGuid().ToString("N")) });
             case "offline/return":
