@@ -15,6 +15,10 @@ using Ixveren.Licensing.Net48.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+// One test class at a time: under Mono the first ProtectedData use creates the user's key pair,
+// and classes running at once on a new machine can each create one, so stored files read back as null.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ixveren.Licensing.Net48.Tests;
 
 /// <summary>Wall and monotonic time, both set by the test.</summary>
