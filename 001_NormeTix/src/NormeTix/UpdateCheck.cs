@@ -25,6 +25,10 @@ namespace NormeTix
 
         public Result Start(bool interactive)
         {
+            if (path == null)
+            {
+                return Result.Failed;
+            }
             if (running != null && !running.HasExited)
             {
                 return Result.Busy;
