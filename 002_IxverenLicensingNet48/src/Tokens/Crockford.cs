@@ -116,7 +116,7 @@ namespace Ixveren.Licensing.Net48.Tokens
             return builder.ToString();
         }
 
-        /// <summary>Crockford's own check character over a normalised string.</summary>
+        /// <summary>A Luhn mod 32 check character over a normalised string (not Crockford's mod 37 check symbol).</summary>
         public static char CheckCharacter(string normalized)
         {
             // The check character is not yet in the string, so every position shifts by one.
