@@ -52,6 +52,17 @@ public class LicenceAgentTests
         await Assert.ThrowsAsync<ArgumentException>(() => agent.LoginAsync(" ", "secret", None));
     }
 
+    [Fact]
+    public async Task AFailedLoginAsAnotherAccountKeepsTheSessionOnItsOwnStoredLogin()
+    {
+        using var rig = new Rig();
+        var agent = await SignedIn(rig);
+        Assert.Equal("invalid_credentials", (await agent.LoginAsync("bo@example.com", "wrong", None))?.Code);
+        rig.Server.Answers["password"] = _ => TestServer.Json(new { refreshToken = "refresh-new" });
+        Assert.Null(await agent.ChangePasswordAsync("secret", "new", None));
+        Assert.Equal("refresh-new", StoredToken(rig));
+    }
+
     [Theory]
     [InlineData(true, AgentStatus.Active)]
     [InlineData(false, AgentStatus.SignInRequired)]

@@ -191,13 +191,15 @@ public sealed class LicenceAgent : IDisposable
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
+            var (previous, previousLogin, previousLock) = (account, storedLogin, loginLock);
             Select(email.Trim());
             var outcome = await LoginCoreAsync(email.Trim(), password ?? string.Empty, cancellationToken)
                 .ConfigureAwait(false);
             // Login failures that need other credentials are returned without changing Status, so
-            // an active session stays as it is after a mistyped password.
+            // an active session stays as it is after a mistyped password, on its own account's files.
             if (outcome.Kind is Kind.SignIn or Kind.Rejected)
             {
+                (account, storedLogin, loginLock) = (previous, previousLogin, previousLock);
                 LastError = outcome.Error;
                 return outcome.Error;
             }
