@@ -61,6 +61,15 @@ public class StorageTests
         Assert.Null(rig.Legacy.ReadCredentials());
     }
 
+    [Fact]
+    public void LegacyLoginIsReadFromAFolderWithPercentInItsName()
+    {
+        using var rig = new Rig();
+        Put(rig, "docs%41", "login.data.xml", "<licence_root><login-data login='old@example.com' pass='pw'/></licence_root>");
+        var legacy = new LegacyFiles(roots: new[] { Path.Combine(rig.Folder, "docs%41") });
+        Assert.Equal(new LegacyCredentials("old@example.com", "pw"), legacy.ReadCredentials());
+    }
+
     [Theory]
     [InlineData("false", "1", "roaming")]
     [InlineData("TRUE", "true", "documents")]

@@ -125,7 +125,7 @@ namespace Ixveren.Licensing.Net48.Legacy
                 // The XmlDocument resolver is cleared too, so nothing external is fetched even
                 // outside the reader.
                 XmlDocument document = new XmlDocument { XmlResolver = null };
-                using (XmlReader reader = XmlReader.Create(file, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
+                using (XmlReader reader = XmlReader.Create(File.OpenRead(file), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, CloseInput = true }))
                     document.Load(reader);
                 return document;
             }
