@@ -787,10 +787,10 @@ using Newtonsoft.Json.Linq;
         {
             await Progress("signing_in", cancellationToken).ConfigureAwait(false);
 
-            string hid = dongleHid;
             // Drops a wake left by the dongle frame that chose this mode, so the first refresh
             // wait is not cut short at once.
             ResetWake();
+            string hid = dongleHid;
             await dongle.SetDongleAsync(hid, appNonce, cancellationToken).ConfigureAwait(false);
             await ReportDongleAsync(dongle, cancellationToken).ConfigureAwait(false);
 
