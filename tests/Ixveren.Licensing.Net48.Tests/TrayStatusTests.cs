@@ -51,6 +51,12 @@ public class TrayStatusTests
         Assert.Equal(name.Substring(0, kept) + (kept < length ? "…" : "") + " · licenca vrijedi još 30 dana", Tray(HostMode.Online, app: name).Tooltip);
     }
 
+    [Fact]
+    public void EndingTooltipKeepsAnAcronymUpperCase()
+    {
+        Assert.Equal("NormeTix · USB ključ je izvađen", Tray(HostMode.Dongle, ending: "dongle_removed").Tooltip);
+    }
+
     [Theory]
     [InlineData(null, "Licenca se sada koristi na drugom računalu. Spremanje i zatvaranje za 30 s.", "Pogrešna e-mail adresa ili lozinka.")]
     [InlineData("de", "Licenca se sada koristi na drugom računalu. Spremanje i zatvaranje za 30 s.", "Pogrešna e-mail adresa ili lozinka.")]

@@ -36,7 +36,7 @@ public sealed record TrayStatus(TrayLevel Level, string Tooltip, string Pill, st
         {
             string ending = EndingText(view.EndingReason, hr);
             // The ending text is shown as is in the status text and starts lowercase in the
-            // tooltip, after the " · " separator.
+            // tooltip, after the " · " separator, unless it opens with an acronym such as "USB".
             return Make(TrayLevel.Danger, ending, LowerFirst(ending), appName, account);
         }
 
@@ -161,7 +161,7 @@ public sealed record TrayStatus(TrayLevel Level, string Tooltip, string Pill, st
 
     private static string LowerFirst(string text)
     {
-        if (text.Length != 0)
+        if (text.Length != 0 && (text.Length == 1 || !char.IsUpper(text[1])))
         {
             return char.ToLower(text[0], CultureInfo.InvariantCulture).ToString() + text.Substring(1);
         }
