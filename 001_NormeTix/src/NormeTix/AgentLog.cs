@@ -44,8 +44,9 @@ namespace NormeTix
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                // No writable log location is survivable: the agent must start regardless.
-                folder = null;
+                // No writable log location is survivable: the agent must start regardless. A stale
+                // file that cannot be swept keeps the folder, so it does not silence every later run.
+                if (!Directory.Exists(folder)) folder = null;
             }
         }
 
