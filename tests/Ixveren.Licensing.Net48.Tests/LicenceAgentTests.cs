@@ -63,6 +63,19 @@ public class LicenceAgentTests
         Assert.Equal("refresh-new", StoredToken(rig));
     }
 
+    [Fact]
+    public async Task ACancelledLoginAsAnotherAccountKeepsTheSessionOnItsOwnStoredLogin()
+    {
+        using var rig = new Rig();
+        var agent = await SignedIn(rig);
+        using (await rig.Accounts.LockFor("bo@example.com").AcquireAsync(None))
+        using (var cts = new CancellationTokenSource(300))
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => agent.LoginAsync("bo@example.com", "secret", cts.Token));
+        rig.Server.Answers["password"] = _ => TestServer.Json(new { refreshToken = "refresh-new" });
+        Assert.Null(await agent.ChangePasswordAsync("secret", "new", None));
+        Assert.Equal("refresh-new", StoredToken(rig));
+    }
+
     [Theory]
     [InlineData(true, AgentStatus.Active)]
     [InlineData(false, AgentStatus.SignInRequired)]

@@ -193,8 +193,18 @@ public sealed class LicenceAgent : IDisposable
         {
             var (previous, previousLogin, previousLock) = (account, storedLogin, loginLock);
             Select(email.Trim());
-            var outcome = await LoginCoreAsync(email.Trim(), password ?? string.Empty, cancellationToken)
-                .ConfigureAwait(false);
+            Outcome outcome;
+            try
+            {
+                outcome = await LoginCoreAsync(email.Trim(), password ?? string.Empty, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled login never reached Accept, so the session keeps its own account's files.
+                (account, storedLogin, loginLock) = (previous, previousLogin, previousLock);
+                throw;
+            }
             // Login failures that need other credentials are returned without changing Status, so
             // an active session stays as it is after a mistyped password, on its own account's files.
             if (outcome.Kind is Kind.SignIn or Kind.Rejected)
