@@ -119,6 +119,19 @@ public sealed class AgentHostTests
     }
 
     [Fact]
+    public async Task AFrameReportingNoDongleDoesNotCutTheFirstHeartbeatWaitShort()
+    {
+        using var c = new Conversation();
+        await c.Hello("dongle");
+        await c.Send("dongle", ("hid", null));
+        Assert.Equal("licence", (string)(await c.Next("token"))["kind"]);
+        await Task.Delay(200);
+        await c.Send("closing");
+        Assert.Equal(AgentHost.ExitOk, await c.Exit());
+        Assert.Single(c.Rig.Server.Calls, call => call.Path == "heartbeat");
+    }
+
+    [Fact]
     public async Task GoingOfflineHandsTheOfflineLicence()
     {
         using var c = new Conversation();

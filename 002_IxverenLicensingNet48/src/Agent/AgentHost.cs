@@ -434,6 +434,10 @@ using Newtonsoft.Json.Linq;
                 LogOutcome("start", agent);
             }
 
+            // Drops a wake left by a dongle frame, which only the dongle runtime acts on, so the
+            // first wait below is not cut short into an early tick.
+            ResetWake();
+
             while (true)
             {
                 // Both closing and cancelled are checked at the top of every turn. The branches
