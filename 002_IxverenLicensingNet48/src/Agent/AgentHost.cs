@@ -953,8 +953,8 @@ using Newtonsoft.Json.Linq;
                             dongleHid = message["hid"] is JValue hid && hid.Type == JTokenType.String ? (string)hid : null;
                             // Only the first frame matters to the startup wait. Later frames only
                             // update dongleHid and wake the loop.
-                            firstDongleFrame.TrySetResult(true);
                             Wake();
+                            firstDongleFrame.TrySetResult(true);
                             break;
                         case "saved":
                             // Only the first "saved" counts. A missing or non-boolean "ok" is
