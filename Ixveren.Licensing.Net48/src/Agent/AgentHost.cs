@@ -171,7 +171,7 @@ using Newtonsoft.Json.Linq;
             // appNonce or dongleHid and taken up once the agents are made.
             Task reader = ReadLoopAsync(readerCts.Token);
             await SendAsync(Msg.Of("welcome",
-                ("protocol", 1),
+                ("protocol", Msg.Protocol),
                 ("agentVersion", AgentVersion)), cancellationToken).ConfigureAwait(false);
 
             // Agents is set only after the welcome. Until then View, AutoSignIn, GoOfflineAsync
