@@ -927,7 +927,7 @@ using Newtonsoft.Json.Linq;
                             {
                                 // Length limits are inclusive: 16 and 64 characters are both
                                 // accepted.
-                                int length = ((string)nonce!).Length;
+                                int length = ((string)nonce).Length;
 
                                 if (length >= 16 && length <= 64)
                                 {
