@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Ixveren.Licensing.Net48.Agent;
 
 namespace Ixveren.Licensing.Net48.Agent;
 
