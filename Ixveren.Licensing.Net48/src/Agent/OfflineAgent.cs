@@ -187,10 +187,10 @@ public sealed class OfflineAgent
             return result.Error;
         }
 
-        OfflineLicence stored;
+        OfflineLicence licence;
         try
         {
-            stored = OfflineTokens.SelfService(verifier, result.Value!.OfflineLicence, machine.MachineClaim, options.SoftwareId, options.EditionId);
+            licence = OfflineTokens.SelfService(verifier, result.Value!.OfflineLicence, machine.MachineClaim, options.SoftwareId, options.EditionId);
         }
         catch (TokenRejectedException)
         {
@@ -200,10 +200,10 @@ public sealed class OfflineAgent
         var guard = Guard;
         // The mark is raised to the issue time so that a clock set back before issuance is
         // detected on later checks.
-        guard.Raise(stored.IssuedAt);
-        licenceFile.Write(new StoredOffline { Licence = stored.Stored });
+        guard.Raise(licence.IssuedAt);
+        licenceFile.Write(new StoredOffline { Licence = licence.Stored });
         guardFile.Write(guard);
-        Current = stored;
+        Current = licence;
         lastReturnAttempt = clock.Monotonic;
         return null;
     }
