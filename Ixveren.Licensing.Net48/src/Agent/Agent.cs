@@ -48,7 +48,7 @@ namespace Ixveren.Licensing.Net48.Agent
             // Each acquire opens its own handle on the named semaphore with initial and maximum
             // count 1; the first process to create it decides the count, later ones attach to the
             // same kernel object.
-            System.Threading.Semaphore mutex = new System.Threading.Semaphore(1, 1, this.mutexName);
+            Semaphore mutex = new Semaphore(1, 1, this.mutexName);
             try
             {
                 // Polls with a 200 ms timed wait rather than blocking indefinitely, so
@@ -74,10 +74,10 @@ namespace Ixveren.Licensing.Net48.Agent
 
         private sealed class Release : IDisposable
         {
-            private System.Threading.Semaphore mutex;
+            private Semaphore mutex;
             private int done;
 
-            public Release(System.Threading.Semaphore mutex)
+            public Release(Semaphore mutex)
             {
                 this.mutex = mutex;
             }
@@ -157,7 +157,7 @@ namespace Ixveren.Licensing.Net48.Agent
     /// </summary>
     public sealed record HelloMessage
     {
-        public HelloMessage(int Protocol, int Pid, int SoftwareId, int EditionId, string AppName, string AppVersion, string Language, System.Collections.Generic.IReadOnlyList<string> Features, string Nonce)
+        public HelloMessage(int Protocol, int Pid, int SoftwareId, int EditionId, string AppName, string AppVersion, string Language, IReadOnlyList<string> Features, string Nonce)
         {
             this.Protocol = Protocol;
             this.Pid = Pid;
@@ -193,7 +193,7 @@ namespace Ixveren.Licensing.Net48.Agent
         /// <summary>
         /// What the program understands — the agent degrades to these.
         /// </summary>
-        public System.Collections.Generic.IReadOnlyList<string> Features { get; init; }
+        public IReadOnlyList<string> Features { get; init; }
 
         /// <summary>
         /// At least 16 and at most 64 characters.
@@ -261,7 +261,7 @@ namespace Ixveren.Licensing.Net48.Agent
                                .Where(static x => x.Type == JTokenType.String)
                                .Select(static x => (string)x)
                                .ToList()
-                           ?? new System.Collections.Generic.List<string>();
+                           ?? new List<string>();
 
             // Features is never null after this point (an empty list when the field is absent or
             // not an array), so Wants can call Contains without a null check.
