@@ -53,12 +53,12 @@ namespace Ixveren.Licensing.Net48.Storage
             if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
 
             // Serialized as UTF-8 JSON, the same encoding Read decodes with.
-            byte[] sealed_ = ProtectedData.Protect(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value)),
+            byte[] ciphertext = ProtectedData.Protect(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value)),
                 entropy, DataProtectionScope.CurrentUser);
             // Eight hex characters from a fresh GUID keep two concurrent writers from sharing one
             // temp file.
             string temp = Path + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp";
-            File.WriteAllBytes(temp, sealed_);
+            File.WriteAllBytes(temp, ciphertext);
             // Retries up to ten attempts with waits of 50, 100 and so on up to 450 ms, about 2.25
             // s in total; the tenth IOException propagates and leaves the temp file behind.
             for (int attempt = 1; ; attempt++)
