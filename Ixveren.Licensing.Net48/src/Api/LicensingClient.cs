@@ -293,7 +293,7 @@ namespace Ixveren.Licensing.Net48.Api
 
                 var error = new LicensingError(Property("code") ?? "unknown", status, Property("title"), Property("detail"))
                 {
-                    ValidTo = DateTimeOffset.TryParse(Property("validTo"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var from) ? from : null,
+                    ValidTo = DateTimeOffset.TryParse(Property("validTo"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var validTo) ? validTo : null,
                     DownloadUrl = Uri.TryCreate(Property("downloadUrl"), UriKind.Absolute, out var url) ? url : null,
                     MinVersion = Property("minVersion"),
                 };
