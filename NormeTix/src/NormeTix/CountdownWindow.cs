@@ -54,7 +54,7 @@ namespace NormeTix
 				state.Text = s.Status == TaskStatus.RanToCompletion && s.Result ? t.Saved : t.SaveFailed;
 				canClose = true;
 				closeNow.IsEnabled = true;
-			}), System.Array.Empty<object>()), TaskScheduler.Default);
+			})), TaskScheduler.Default);
 
 			var remaining = seconds;
 			var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
