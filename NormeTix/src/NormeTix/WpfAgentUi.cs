@@ -195,7 +195,7 @@ namespace NormeTix {
         private void CreateTray() {
             tray = new NotifyIcon {
                 Icon = TrayIconFactory.Create(AppIcon.Current, default(TrayLevel), SystemInformation.SmallIconSize.Width),
-                Text = texts.TrayLicence(app).Length <= 63 ? texts.TrayLicence(app) : texts.TrayLicence(app).Substring(0, 63),
+                Text = texts.TrayLicence(app).Length <= TrayStatus.MaxTooltip ? texts.TrayLicence(app) : texts.TrayLicence(app).Substring(0, TrayStatus.MaxTooltip),
                 Visible = true,
             };
             tray.MouseUp += (a, e) => {
