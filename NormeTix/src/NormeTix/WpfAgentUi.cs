@@ -198,7 +198,7 @@ namespace NormeTix {
                 Text = texts.TrayLicence(app).Length <= TrayStatus.MaxTooltip ? texts.TrayLicence(app) : texts.TrayLicence(app).Substring(0, TrayStatus.MaxTooltip),
                 Visible = true,
             };
-            tray.MouseUp += (a, e) => {
+            tray.MouseUp += (_, e) => {
                 if ((e.Button == MouseButtons.Left || e.Button == MouseButtons.Right) && host != null) {
                     try {
                         RefreshTray();
@@ -219,13 +219,13 @@ namespace NormeTix {
             // only if the level differs.
             trayLevel = default(TrayLevel);
             trayTimer = new DispatcherTimer(TimeSpan.FromSeconds(5), DispatcherPriority.Background,
-                (a, b) => RefreshTray(), dispatcher);
+                (_, _) => RefreshTray(), dispatcher);
             RefreshTray();
             if (updates.Available) {
                 // The first tick waits FirstDelay and then switches the interval so later checks
                 // run every Interval. The timer is created only when updates are available.
                 updateTimer = new DispatcherTimer(UpdateCheck.FirstDelay, DispatcherPriority.Background,
-                    (a, b) => { updateTimer.Interval = UpdateCheck.Interval; updates.Start(false); }, dispatcher);
+                    (_, _) => { updateTimer.Interval = UpdateCheck.Interval; updates.Start(false); }, dispatcher);
             }
         }
 
