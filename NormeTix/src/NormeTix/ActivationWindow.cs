@@ -18,8 +18,7 @@ namespace NormeTix
 			// result is read only after ShowDialog returns, so it reflects whatever Apply set
 			// while the dialog was open.
 			Func<bool> result;
-			var window = Build(app, t, host, owner, host.CreateMachineCode(), out result);
-			window.ShowDialog();
+			Build(app, t, host, owner, host.CreateMachineCode(), out result).ShowDialog();
 			return result();
 		}
 

@@ -12,8 +12,7 @@ namespace NormeTix
 	{
 		public static void Run(string app, UiTexts t, ProtectedFile file, Window owner = null)
 		{
-			var window = Build(app, t, file, owner);
-			window.ShowDialog();
+			Build(app, t, file, owner).ShowDialog();
 		}
 
 		public static Window Build(string app, UiTexts t, ProtectedFile file, Window owner)
