@@ -31,9 +31,9 @@ namespace NormeTix {
         private string app => host?.Hello?.AppName ?? "Ixveren";
         private ProtectedFile proxyFile;
 
-        // Diagnostics exist only when IxverenCAD.exe lies beside the agent.
         private readonly UpdateCheck updates =
             new UpdateCheck(AppDomain.CurrentDomain.BaseDirectory, null);
+        // Diagnostics exist only when IxverenCAD.exe lies beside the agent.
         private readonly Diagnostics diagnostics =
             System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                     "IxverenCAD.exe"))
