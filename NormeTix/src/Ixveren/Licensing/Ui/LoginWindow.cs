@@ -262,7 +262,7 @@ namespace Ixveren.Licensing.Ui
             // Initial focus: the sign-in button when a remembered account is highlighted, the password when the e-mail arrived pre-filled, otherwise the e-mail box.
             win.Loaded += delegate
             {
-                (remembered?.IsRememberedSelected == true ? (UIElement)signIn
+                (remembered?.IsRememberedSelected == true ? signIn
                     : !string.IsNullOrEmpty(email) ? password
                     : remembered?.Combo ?? (UIElement)mail).Focus();
             };
