@@ -20,7 +20,7 @@ namespace Ixveren.Licensing.Ui
                     // The mark in drawn form: the left stem, the open right bowl, the accent dot.
                     new GeometryDrawing(Brushes.White, null, new RectangleGeometry(new System.Windows.Rect(18, 14, 10, 36), 3, 3)),
                     new GeometryDrawing(new SolidColorBrush(Color.FromArgb(0xD9, 0xFF, 0xFF, 0xFF)), null,
-                        System.Windows.Media.Geometry.Parse("M34 22h8a8 8 0 0 1 0 16h-8z")),
+                        Geometry.Parse("M34 22h8a8 8 0 0 1 0 16h-8z")),
                     new GeometryDrawing(new SolidColorBrush(Color.FromRgb(0x5E, 0xE0, 0xA0)), null,
                         new EllipseGeometry(new System.Windows.Point(44, 46), 4, 4)),
                 },

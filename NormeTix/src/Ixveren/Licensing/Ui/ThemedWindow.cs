@@ -86,7 +86,7 @@ namespace Ixveren.Licensing.Ui
             {
                 Style = (Style)w.FindResource("Ixveren.CloseButton"),
                 // Over the brand header it is white; without a header it stays muted.
-                Foreground = header == null ? (Brush)w.FindResource("Ixveren.MutedText") : System.Windows.Media.Brushes.White,
+                Foreground = header == null ? (Brush)w.FindResource("Ixveren.MutedText") : Brushes.White,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 10, 10, 0)
@@ -109,7 +109,7 @@ namespace Ixveren.Licensing.Ui
                     ShadowDepth = 3,
                     Direction = 270,
                     Opacity = 0.35,
-                    Color = System.Windows.Media.Color.FromRgb(0x07, 0x1F, 0x4A)
+                    Color = Color.FromRgb(0x07, 0x1F, 0x4A)
                 },
                 Child = card
             };
@@ -153,7 +153,7 @@ namespace Ixveren.Licensing.Ui
             w.Close();
         }
 
-        private static System.Collections.Generic.IEnumerable<DependencyObject> Descendants(DependencyObject root)
+        private static IEnumerable<DependencyObject> Descendants(DependencyObject root)
         {
             // Walks the logical tree only, so elements created by templates are not visited.
             foreach (var child in LogicalTreeHelper.GetChildren(root))
@@ -223,7 +223,7 @@ namespace Ixveren.Licensing.Ui
                 Text = name,
                 FontSize = fontSize,
                 FontWeight = FontWeights.Bold,
-                Foreground = System.Windows.Media.Brushes.White,
+                Foreground = Brushes.White,
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
