@@ -52,7 +52,7 @@ namespace Ixveren.Licensing.Net48.Crypto
             0x03, 0x42, 0x00, 0x04,                                                       // BIT STRING: uncompressed point
         };
 
-        private readonly ECDsa key;
+        private readonly System.Security.Cryptography.ECDsa key;
 
         private P256PublicKey(byte[] spki, byte[] x, byte[] y)
         {
