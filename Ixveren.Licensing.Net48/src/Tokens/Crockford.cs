@@ -125,7 +125,7 @@ namespace Ixveren.Licensing.Net48.Tokens
             int sum = LuhnSum(normalized, doubleFirst: true);
             // This picks the value that brings the total to a multiple of 32. A sum of 37 gives
             // (32 - 5) % 32 = 27, which is 'V'.
-            return Alphabet[(32 - sum % 32) % 32];
+            return Alphabet[((32 - sum % 32) % 32)];
         }
 
         public static bool HasValidCheckCharacter(string normalized)
