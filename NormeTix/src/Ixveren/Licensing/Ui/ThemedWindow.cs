@@ -69,7 +69,7 @@ namespace Ixveren.Licensing.Ui
                 var head = new ContentControl
                 {
                     Style = (Style)w.FindResource("Ixveren.BrandPanel"),
-                    Padding = new Thickness(22, 16, 56, 16),
+                    Padding = new Thickness(22, ShadowMargin, 56, ShadowMargin),
                     Content = Brand(icon, header, 22, 15)
                 };
                 DockPanel.SetDock(head, Dock.Top);
